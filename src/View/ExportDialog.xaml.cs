@@ -6,7 +6,7 @@ using System.Windows.Shapes;
 using System.Windows.Forms;
 using System.IO;
 
-using RSG.Model.Dialogue.Config;
+using LORVIVIO.Model.Dialogue.Config;
 
 namespace DialogueStar.View
 {
@@ -19,8 +19,8 @@ namespace DialogueStar.View
 
         private String m_sourceDirectory;
         /// <summary>
-        /// The source browse button opens the folder dialog at this path. A chosen folder goes only
-        /// to SourceDirectoryTextBox, not back into this property.
+        /// Shown in SourceDirectoryTextBox when the dialog opens; the source browse button starts
+        /// there. Ok takes the text box's folder back into this property.
         /// </summary>
         public String SourceDirectory
         {
@@ -29,8 +29,8 @@ namespace DialogueStar.View
         }
         private String m_exportDirectory;
         /// <summary>
-        /// The export browse button also starts browsing at this path. Its pick is written only to
-        /// the text boxes.
+        /// Shown in ExportDirectoryTextBox when the dialog opens; the export browse button starts
+        /// there. Ok takes the text box's folder back into this property.
         /// </summary>
         public String ExportDirectory
         {
@@ -177,6 +177,26 @@ namespace DialogueStar.View
         #endregion // Private Functions
 
         #region GUI Functions
+        /// <summary>
+        /// The caller sets the folders and paths after construction, so they are shown once the
+        /// window loads.
+        /// </summary>
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            SourceDirectoryTextBox.Text = SourceDirectory;
+            ExportDirectoryTextBox.Text = ExportDirectory;
+            MissionDialoguePath.Text = MissionDialogueExport;
+            MissionDialogueFilesPath.Text = MissionDialogueFilesExport;
+            MissionMocapPath.Text = MissionMocapExport;
+            RandomDialoguePath.Text = RandomDialogueExport;
+            RandomDialogueFilesPath.Text = RandomDialogueFilesExport;
+            RandomMocapPath.Text = RandomMocapExport;
+            RandomIdentifierPath.Text = RandomIdentifiersExport;
+            NetDialogueTextBox.Text = NetDialogueExport;
+            NetDialogueFilesTextBox.Text = NetDialogueFilesExport;
+            NetMocapTextBox.Text = NetMocapExport;
+        }
+
 
         private void SourceDirectory_Click(object sender, RoutedEventArgs e)
         {
@@ -197,18 +217,18 @@ namespace DialogueStar.View
                 // configuration does not return, so GetExportPaths must supply all of them. Every
                 // new pick overwrites the path boxes and discards any manual edits.
                 Dictionary<ExportPath, String> exportPaths = _configurations.GetExportPaths(newPath, _language);
-                MissionDialoguePath.Text = exportPaths[ExportPath.MissionDialogue];
-                MissionDialogueFilesPath.Text = exportPaths[ExportPath.MissionDialogueFiles];
-                MissionMocapPath.Text = exportPaths[ExportPath.MissionMocap];
+                MissionDialoguePath.Text = exportPaths[ExportPath.MissionDialogueExport];
+                MissionDialogueFilesPath.Text = exportPaths[ExportPath.MissionDialogueFilesExport];
+                MissionMocapPath.Text = exportPaths[ExportPath.MissionMocapExport];
 
-                RandomDialoguePath.Text = exportPaths[ExportPath.RandomDialogue];
-                RandomDialogueFilesPath.Text = exportPaths[ExportPath.RandomDialogueFiles];
-                RandomMocapPath.Text = exportPaths[ExportPath.RandomMocap];
-                RandomIdentifierPath.Text = exportPaths[ExportPath.RandomIdentifiers];
+                RandomDialoguePath.Text = exportPaths[ExportPath.RandomDialogueExport];
+                RandomDialogueFilesPath.Text = exportPaths[ExportPath.RandomDialogueFilesExport];
+                RandomMocapPath.Text = exportPaths[ExportPath.RandomMocapExport];
+                RandomIdentifierPath.Text = exportPaths[ExportPath.RandomIdentifiersExport];
 
-                NetDialogueTextBox.Text = exportPaths[ExportPath.NetworkDialogue];
-                NetDialogueFilesTextBox.Text = exportPaths[ExportPath.NetworkDialogueFiles];
-                NetMocapTextBox.Text = exportPaths[ExportPath.NetworkMocap];
+                NetDialogueTextBox.Text = exportPaths[ExportPath.NetDialogueExport];
+                NetDialogueFilesTextBox.Text = exportPaths[ExportPath.NetDialogueFilesExport];
+                NetMocapTextBox.Text = exportPaths[ExportPath.NetMocapExport];
             }
         }
 
@@ -223,6 +243,8 @@ namespace DialogueStar.View
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
             // The Ok button is IsDefault, so pressing Enter in a text box also ends here.
+            SourceDirectory = SourceDirectoryTextBox.Text;
+            ExportDirectory = ExportDirectoryTextBox.Text;
             this.DialogResult = true;
         }
         
