@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Microsoft.Win32;
-using RSG.Model.Dialogue.Export;
+using LORVIVIO.Model.Dialogue.Export;
 using System.IO;
 
 
@@ -110,7 +110,7 @@ namespace DialogueStar.View
             KeyExtractor ke = new KeyExtractor(HarvestedKeysFile, this.DStarFileFolder);
             ke.Run();
 
-            // Figureout which keys are in the script literals file but not in the extracted keys.
+            // Figure out which extracted keys are not in the script literals file.
             this.Output = "";
             CompareFiles compare = new CompareFiles();
             compare.KeyNotFound += Compare_KeyNotFound;
