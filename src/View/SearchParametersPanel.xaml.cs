@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using DialogueStar.Dialogs;
 
 namespace DialogueStar.View
 {
@@ -171,7 +172,7 @@ namespace DialogueStar.View
             // SearchText is required only for non-numeric attributes. A number field ignores it,
             // so a leftover empty text box does not block validity.
             if (String.IsNullOrEmpty(panel.SearchText)
-                && panel.SelectedSearchAttribute.SearchType != RSG.Model.Dialogue.Search.SearchType.NumberField)
+                && panel.SelectedSearchAttribute.SearchType != LORVIVIO.Model.Dialogue.Search.SearchType.NumberField)
             {
                 panel.IsValid = false;
                 if (panel.ValidationChanged != null)
@@ -181,7 +182,7 @@ namespace DialogueStar.View
             // For NumberField the requirement moves to NumericSearchText. A NumberField row with
             // empty SearchText but a value such as "5" in NumericSearchText is valid.
             if (String.IsNullOrEmpty(panel.NumericSearchText)
-                && panel.SelectedSearchAttribute.SearchType == RSG.Model.Dialogue.Search.SearchType.NumberField)
+                && panel.SelectedSearchAttribute.SearchType == LORVIVIO.Model.Dialogue.Search.SearchType.NumberField)
             {
                 panel.IsValid = false;
                 if (panel.ValidationChanged != null)
