@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
-using RSG.Model.Dialogue;
-using RSG.Base.Windows;
-using DialogueStar.Controllers;
+using LORVIVIO.Model.Dialogue;
+using LORVIVIO.Base.Windows;
+using DialogueStar.Dialogs;
 using System.Collections.ObjectModel;
 using System.Windows.Interop;
 

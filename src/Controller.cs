@@ -2319,9 +2319,12 @@ namespace DialogueStar
             newDialogue.DirtyManager.Dirty = true;
             newDialogue.Filename = String.Empty;
             String originalName = Path.GetFileNameWithoutExtension(filename);
-            // The name is taken from the autosave file name with the "_Temp" suffix characters
-            // trimmed off.
-            newDialogue.Name = originalName.TrimEnd("_Temp".ToCharArray());
+            // The name is taken from the autosave file name with its "_Temp" suffix removed.
+            if (originalName.EndsWith("_Temp"))
+            {
+                originalName = originalName.Substring(0, originalName.Length - "_Temp".Length);
+            }
+            newDialogue.Name = originalName;
             ++CreatedCount;
         }
 
@@ -2432,6 +2435,23 @@ namespace DialogueStar
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Syncs the configuration file; true when the sync worked and the file is there.
+        /// </summary>
+        private bool GetLatestConfigFile(P4 p4)
+        {
+            try
+            {
+                p4.Run("sync", m_configPath);
+            }
+            catch (P4APIExceptions ex)
+            {
+                Log.Log__Exception(ex, "Unable to sync the configuration file.");
+                return false;
+            }
+            return File.Exists(m_configPath);
         }
 
         private void SaveDialogue(Model.MissionDialogue dialogue, string previousDialogueName) 

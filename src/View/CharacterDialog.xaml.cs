@@ -1,6 +1,4 @@
-using DialogueStar.ViewModel;
 using LORVIVIO.Base.Collections;
-using LORVIVIO.Base.Monitor;
 using LORVIVIO.Model.Dialogue;
 using LORVIVIO.Model.Dialogue.Voices;
 using LORVIVIO.SourceControl.Perforce;

@@ -1,4 +1,3 @@
-using DialogueStar.ViewModel;
 using LORVIVIO.Model.Dialogue;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using RSG.Model.Dialogue;
-using RSG.Model.Common;
-using RSG.Base.Logging;
-using RSG.Platform;
+using LORVIVIO.Model.Dialogue;
+using LORVIVIO.Base.Logging;
+using LORVIVIO.Platform;
 
 namespace DialogueStar.View
 {

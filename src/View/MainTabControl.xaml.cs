@@ -4,12 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using DialogueStar.ViewModel;
-using DialogueStar.Utilities;
 using LORVIVIO.Model.Dialogue;
-using DialogueStar.Utilities.WPFHelpers;
 using System.Xml.Serialization;
-using DialogueStar.Model;
 
 namespace DialogueStar.View
 {
