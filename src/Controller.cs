@@ -949,6 +949,7 @@ namespace DialogueStar
                 {
                     String message = "No valid mission files to export.";
                     System.Windows.MessageBox.Show(message);
+                    m_autoSaveTimer.Enabled = true;
                     return;
                 }
                 foreach (Model.MissionDialogue missionDialogue in dialoguesToExport)
@@ -1031,6 +1032,7 @@ namespace DialogueStar
             {
                 String message = "No valid mission files to export.";
                 System.Windows.MessageBox.Show(message);
+                m_autoSaveTimer.Enabled = true;
                 return;
             }
 
@@ -1071,6 +1073,7 @@ namespace DialogueStar
             // the paths are looked up.
             if (!ShowExportDialog(System.Windows.Application.Current.MainWindow))
             {
+                m_autoSaveTimer.Enabled = true;
                 return;
             }
 
@@ -1177,6 +1180,7 @@ namespace DialogueStar
             // files may not be checked out.
             if (!bExportNoExceptionsOccurred)
             {
+                m_autoSaveTimer.Enabled = true;
                 return;
             }
 
@@ -1291,7 +1295,7 @@ namespace DialogueStar
             String success = "Successfully exported ";
             if (singleplayer)
             {
-                success += numExportedSP + "singleplayer";
+                success += numExportedSP + " singleplayer";
             }
             if (multiplayer)
             {
@@ -1299,7 +1303,7 @@ namespace DialogueStar
                 {
                     success += " and ";
                 }
-                success += numExportedMP + "multiplayer";
+                success += numExportedMP + " multiplayer";
             }
 
             success += " mission files.";
@@ -1427,6 +1431,7 @@ namespace DialogueStar
 
             if (!ShowExportDialog(System.Windows.Application.Current.MainWindow))
             {
+                m_autoSaveTimer.Enabled = true;
                 return;
             }
 
@@ -1506,6 +1511,7 @@ namespace DialogueStar
 
             if (!bExportNoExceptionsOccurred)
             {
+                m_autoSaveTimer.Enabled = true;
                 return;
             }
 
@@ -1567,6 +1573,7 @@ namespace DialogueStar
                     subtitleOutputFile.WriteLine("Dummy label.");
                     subtitleOutputFile.Close();
 
+                    m_autoSaveTimer.Enabled = true;
                     return;
                 }
 
