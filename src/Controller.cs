@@ -165,6 +165,7 @@ namespace DialogueStar
                 }
 
                 m_selectedDialogue = value;
+                OnPropertyChanged("SelectedDialogue");
 
                 if (m_selectedDialogue != null)
                 {
@@ -190,7 +191,6 @@ namespace DialogueStar
                 {
                     SelectedUndoManager = null;
                 }
-                OnPropertyChanged("SelectedDialogue");
             }
         }
 
@@ -218,6 +218,7 @@ namespace DialogueStar
                 }
 
                 m_selectedConversation = value;
+                OnPropertyChanged("SelectedConversation");
 
                 if (m_selectedConversation != null)
                 {
@@ -231,7 +232,6 @@ namespace DialogueStar
                         SelectedLine = m_selectedConversation.Lines[lineIndex];
                     }
                 }
-                OnPropertyChanged("SelectedConversation");
             }
         }
 
@@ -427,6 +427,7 @@ namespace DialogueStar
                 );
                 file.Flush();
                 System.Windows.Application.Current.Shutdown(1);
+                return;
             }
 
             ModelNames = new Dictionary<string, double>();
@@ -631,7 +632,10 @@ namespace DialogueStar
             // A dialogue that has never been saved has an empty Filename and goes through Save As.
             if (dialogue.Filename == String.Empty)
             {
-                SaveAsDialogue(dialogue, 1, canContinue, ref filename);
+                if (!SaveAsDialogue(dialogue, 1, canContinue, ref filename))
+                {
+                    return false;
+                }
             }
             else
             {
@@ -641,8 +645,7 @@ namespace DialogueStar
             }
 
             m_autoSaveTimer.Enabled = true;
-            // The filename is read back from the dialogue. It stays empty if the Save As dialog
-            // was cancelled.
+            // The filename is read back from the dialogue.
             filename = dialogue.Filename;
             return true;
         }
@@ -949,6 +952,7 @@ namespace DialogueStar
                 {
                     String message = "No valid mission files to export.";
                     System.Windows.MessageBox.Show(message);
+                    dialogueOutputFile.Close();
                     m_autoSaveTimer.Enabled = true;
                     return;
                 }
@@ -1032,6 +1036,7 @@ namespace DialogueStar
             {
                 String message = "No valid mission files to export.";
                 System.Windows.MessageBox.Show(message);
+                dialogueOutputFile.Close();
                 m_autoSaveTimer.Enabled = true;
                 return;
             }
@@ -1940,7 +1945,7 @@ namespace DialogueStar
             m_undoManagers[index].StartCompositeUndo();
 
             conversation.RemoveLine(lineIndex);
-            if (conversation.Random)
+            if (conversation.Random && conversation.Lines.Count > 0)
             {
                 // In a random conversation the current last line is moved into the slot that was
                 // just emptied, clamped to the new last index. With lines a, b, c, d and index 1
@@ -2067,9 +2072,10 @@ namespace DialogueStar
             }
 
             DialogueConfigurations configurations = new DialogueConfigurations(ConfigPath, m_gameView);
-            // Only the character list is taken from the reloaded file. The rest of the loaded
-            // configuration is not applied.
+            // Only the character list and their voices are taken from the reloaded file. The rest
+            // of the loaded configuration is not applied.
             Configurations.Characters = configurations.Characters;
+            Configurations.CharacterVoices = configurations.CharacterVoices;
             Configurations.RegisterCharacterChange();
             LORVIVIO.Model.Dialogue.MissionDialogue tempDialogue = App.Controller.SelectedDialogue;
             // Setting the selection to null and back forces the setter to run again and raise
