@@ -56,15 +56,16 @@ namespace LORVIVIO.Model.Dialogue
         }
 
         /// <summary>
-        /// Loads a dialogue file (.dstar, or an autosave .das). A line's character is looked up in
-        /// the configuration by guid, then by name; one found by neither keeps what the file says.
+        /// Loads a dialogue file (.dstar, or an autosave .das), named after the file. A line's
+        /// character is looked up in the configuration by guid, then by name; one found by neither
+        /// keeps what the file says.
         /// </summary>
         public MissionDialogue(String filename, DialogueConfigurations configurations)
         {
             m_configurations = configurations;
             m_filename = filename;
             XElement root = XDocument.Load(filename).Root;
-            m_name = (String)root.Attribute("name") ?? String.Empty;
+            m_name = Path.GetFileNameWithoutExtension(filename);
             m_missionName = (String)root.Attribute("missionName") ?? String.Empty;
             m_missionId = (String)root.Attribute("missionId") ?? String.Empty;
             m_missionSubtitleId = (String)root.Attribute("subtitleId") ?? String.Empty;
@@ -182,7 +183,8 @@ namespace LORVIVIO.Model.Dialogue
         }
 
         /// <summary>
-        /// Where the dialogue is saved; empty for one never saved. Not an edit of the dialogue.
+        /// Where the dialogue is saved; empty for one never saved. Not an edit of the dialogue,
+        /// but a new path renames the dialogue after its file, and that is one.
         /// </summary>
         public String Filename
         {
@@ -191,6 +193,10 @@ namespace LORVIVIO.Model.Dialogue
             {
                 m_filename = value;
                 OnPropertyChanged("Filename");
+                if (!String.IsNullOrEmpty(value))
+                {
+                    Name = Path.GetFileNameWithoutExtension(value);
+                }
             }
         }
         #endregion // Properties

@@ -356,7 +356,7 @@ namespace DialogueStar.View
         /// <summary>
         /// Asks once for each character the mission's lines use and the configuration lacks. Add
         /// puts it into the configuration, points those lines at it and saves the configuration;
-        /// Leave leaves them.
+        /// Leave leaves them. A name added while checking an earlier file is not asked again.
         /// </summary>
         private void CheckMissingCharacters(MissionDialogue mission)
         {
@@ -366,6 +366,11 @@ namespace DialogueStar.View
             }
             foreach (string characterName in mission.GetMissingCharacterNames())
             {
+                if (App.Controller.ContainsCharacterName(characterName))
+                {
+                    mission.ReconnectCharacter(characterName);
+                    continue;
+                }
                 MissingCharacterDialog dialog = new MissingCharacterDialog(characterName);
                 dialog.Owner = this;
                 if (dialog.ShowDialog() == true)

@@ -50,7 +50,7 @@ namespace DialogueStar.Tests
 
             MissionDialogue loaded = new MissionDialogue(mission.Filename, m_project.Configurations);
 
-            Assert.Equal(new[] { "Mission1", "Harbour", "HB1", "HB1AU" }, new[] { loaded.Name, loaded.MissionName, loaded.MissionId, loaded.MissionSubtitleId });
+            Assert.Equal(new[] { "mission", "Harbour", "HB1", "HB1AU" }, new[] { loaded.Name, loaded.MissionName, loaded.MissionId, loaded.MissionSubtitleId });
             Assert.True(loaded.RandomEventMission);
             Assert.True(loaded.IsMultiplayer);
             Assert.Equal(mission.Conversations.Select(c => new { c.Root, c.Random, c.Locked, c.ModelName, c.Voice, c.UseVoice }),
@@ -58,6 +58,23 @@ namespace DialogueStar.Tests
             Assert.Equal(mission.Conversations.SelectMany(c => c.Lines).Select(l => new { l.Character, l.Dialogue, l.Filename, l.Speaker, l.Listener }),
                 loaded.Conversations.SelectMany(c => c.Lines).Select(l => new { l.Character, l.Dialogue, l.Filename, l.Speaker, l.Listener }));
             Assert.False(loaded.DirtyManager.Dirty);
+        }
+
+        /// <summary>
+        /// As Save As and Open do: the dialogue takes its file's name, whatever the file says.
+        /// </summary>
+        [Fact]
+        public void DialogueIsNamedAfterItsFile()
+        {
+            MissionDialogue mission = m_project.CreateMission();
+
+            mission.Filename = m_project.PathOf("harbour.dstar");
+            mission.SaveMissionDialogue();
+            File.Copy(mission.Filename, m_project.PathOf("copy.dstar"));
+
+            Assert.Equal("harbour", mission.Name);
+            Assert.True(mission.DirtyManager.Dirty);
+            Assert.Equal("copy", new MissionDialogue(m_project.PathOf("copy.dstar"), m_project.Configurations).Name);
         }
 
         [Fact]

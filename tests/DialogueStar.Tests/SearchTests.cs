@@ -21,7 +21,7 @@ namespace DialogueStar.Tests
             List<SearchResult> missions = mission.FindAll("Mission Id", SearchType.Text, ComparisonOptions.IsEqualTo, SearchOptions.None, "hb1");
 
             Assert.Equal(new[] { "GREET:1:Hello.", "GREET:2:Welcome.", "SHOP:1:Buy something." }, lines.Select(r => r.Conversation + ":" + r.Line + ":" + r.Value));
-            Assert.All(lines, r => Assert.Equal("Mission1", r.Mission));
+            Assert.All(lines, r => Assert.Equal("mission", r.Mission));
             Assert.Equal(new[] { "SHOP" }, roots.Select(r => r.Value));
             Assert.Equal(new[] { "Mission Id:HB1" }, missions.Select(r => r.Field + ":" + r.Value));
         }
