@@ -699,8 +699,9 @@ namespace DialogueStar
             if ((dialogResult == true) && (dialogResult != null))
             {
                 // The chosen path becomes the dialogue's Filename before saving, and later plain
-                // saves reuse it.
+                // saves reuse it. Save As always writes the chosen file, even when unchanged.
                 dialogue.Filename = dialog.FileName;
+                dialogue.DirtyManager.Dirty = true;
                 SaveDialogue(dialogue, originalName);
             }
             else
