@@ -487,7 +487,9 @@ namespace DialogueStar
             m_autoSaveTimer = new System.Timers.Timer();
             // 120000 ms, so autosave runs every two minutes while enabled.
             m_autoSaveTimer.Interval = 120000;
-            m_autoSaveTimer.Elapsed += new ElapsedEventHandler(m_autoSaveTimer_Elapsed);
+            // Elapsed is raised on a thread-pool thread, so the handler is passed to the UI
+            // thread, where the dialogues are opened, closed and edited.
+            m_autoSaveTimer.Elapsed += (sender, e) => System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => m_autoSaveTimer_Elapsed(sender, e)));
             m_autoSaveTimer.Enabled = true;
         }
         #endregion // Constructor(s)
@@ -1213,14 +1215,15 @@ namespace DialogueStar
                     }
                     Model.MissionDialogue dialog = new Model.MissionDialogue(filename, Configurations);
                     // Random-event missions are never part of this export. A multiplayer file goes
-                    // to the multiplayer list only when multiplayer export was chosen.
+                    // to the multiplayer list only when multiplayer export was chosen, and a
+                    // singleplayer file to the singleplayer list only when singleplayer was.
                     if(!dialog.RandomEventMission)
                     {
                         if(dialog.IsMultiplayer && multiplayer != false)
                         {
                             dialoguesMP.Add(dialog);
                         }
-                        else if(singleplayer)
+                        else if(!dialog.IsMultiplayer && singleplayer)
                         {
                             dialoguesSP.Add(dialog);
                         }
@@ -2660,9 +2663,9 @@ namespace DialogueStar
 
         #region Autosave
         /// <summary>
-        /// System.Timers.Timer raises Elapsed on a thread-pool thread, so this runs outside the UI
-        /// thread. Saves, closes and exports disable the timer while they prompt or write so the
-        /// two do not overlap.
+        /// System.Timers.Timer raises Elapsed on a thread-pool thread, and the constructor passes
+        /// this on to the UI thread. Saves, closes and exports disable the timer while they prompt
+        /// or write so the two do not overlap.
         /// </summary>
         private void m_autoSaveTimer_Elapsed(object sender, ElapsedEventArgs e)
         {

@@ -167,11 +167,18 @@ namespace DialogueStar.View
         }
 
         /// <summary>
-        /// OK is enabled only while CharacterNameValid holds, so the name is non-empty, matches the
-        /// pattern and is not already used.
+        /// OK is enabled while CharacterNameValid holds, but the rename box may have set it last,
+        /// so the add box is validated again: the name is non-empty, matches the pattern and is
+        /// not already used.
         /// </summary>
         private void AddConfirmButton_Click(object sender, RoutedEventArgs e)
         {
+            this.ValidateNewCharacterName(AddTextBox);
+            if (!CharacterNameValid)
+            {
+                return;
+            }
+
             // The same new key goes into Characters and CharacterVoices, so the two dictionaries
             // stay keyed alike.
             Guid guid = Guid.NewGuid();
@@ -229,6 +236,14 @@ namespace DialogueStar.View
 
         private void RenameConfirmButton_Click(object sender, RoutedEventArgs e)
         {
+            // The add box may have set the shared CharacterNameValid last, so the rename box is
+            // validated again.
+            this.ValidateNewCharacterName(RenameTextBox);
+            if (!CharacterNameValid)
+            {
+                return;
+            }
+
             // The current name counts as taken during validation, so renaming a character to its
             // own name is rejected.
             Characters[m_selectedCharacter] = RenameTextBox.Text;
@@ -266,6 +281,8 @@ namespace DialogueStar.View
 
         private void RemoveButton_Click(object sender, RoutedEventArgs e)
         {
+            // The voice goes first, while m_selectedCharacter still names the removed character.
+            this.CharacterVoices.Remove(m_selectedCharacter);
             this.Characters.Remove(m_selectedCharacter);
         }
 
